@@ -92,6 +92,7 @@ namespace TaskManager
                     configOptions.Add(key, val);
                 }
             }
+            reader.Close();
 
             return configOptions;
         }
